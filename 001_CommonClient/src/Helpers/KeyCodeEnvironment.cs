@@ -1,0 +1,9 @@
+namespace Common.Client.Helpers
+{
+    public enum KeyCodeEnvironment
+    {
+        Mac,
+        Windows,
+        Linux
+    }
+}

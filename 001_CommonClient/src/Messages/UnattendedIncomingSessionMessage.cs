@@ -1,0 +1,35 @@
+using System;
+
+namespace Common.Client.Messages
+{
+	public class UnattendedIncomingSessionMessage : GenericMessage
+	{
+		public override MessageType Type => MessageType.UnattendedIncomingSession;
+
+		public UnattendedIncomingSessionMessage()
+		{
+		}
+
+		public override byte[] GetRawMessage()
+		{
+			var messageLength = 7;
+			var bytes = new byte[messageLength];
+			bytes[1] = 67; // Message Type
+			Buffer.BlockCopy(BitConverter.GetBytes(messageLength), 0, bytes, 2, 4);
+
+			bytes[6] = 2; // Protocol Version 2
+
+			return bytes;
+		}
+
+		public static GenericMessage GetMessage(byte[] message)
+		{
+			return new UnattendedIncomingSessionMessage();
+		}
+
+		public static int ParseProtocolVersion(byte[] message)
+		{
+			return message[6];
+		}
+	}
+}

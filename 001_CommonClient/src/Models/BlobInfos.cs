@@ -1,0 +1,9 @@
+using System;
+
+namespace Common.Client.Models
+{
+    public class BlobInfos
+    {
+        public Guid CustomizationId { get; set; } = Guid.Empty;
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace Common.Client.Models
+{
+    public class Browser
+    {
+        public string Name { get; set; }
+        public string Path { get; set; }
+        public string IconPath { get; set; }
+        public string Version { get; set; }
+    }
+}

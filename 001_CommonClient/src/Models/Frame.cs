@@ -1,0 +1,8 @@
+namespace Common.Client.Models
+{
+    public class Frame
+    {
+        public byte[] Data;
+        public int Length;
+    }
+}

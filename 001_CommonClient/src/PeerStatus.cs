@@ -1,0 +1,8 @@
+namespace Common.Client
+{
+    public enum PeerStatus
+    {
+        Connecting = 0,
+        Connected = 1
+    }
+}

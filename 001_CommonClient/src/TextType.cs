@@ -1,0 +1,9 @@
+namespace Common.Client
+{
+    public enum TextType : byte
+    {
+        StandardInput,
+        StandardOutput,
+        ErrorOutput
+    }
+}

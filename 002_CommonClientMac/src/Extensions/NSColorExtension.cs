@@ -1,0 +1,15 @@
+using CoreImage;
+using AppKit;
+
+namespace Common.Client.Mac.Extensions 
+{
+    public static class NSColorExtension
+    {
+        public static CIImage ToCIImage(this NSColor color)
+        {
+            var coreColor = new CIColor(color.RedComponent, color.GreenComponent, color.BlueComponent, 1);
+
+            return new CIImage(coreColor);
+        }
+    }
+}
