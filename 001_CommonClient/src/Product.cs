@@ -22,6 +22,7 @@ namespace Common.Client
         public static bool isMelvoVoSupport = false;
 
         private static string RemoteSupportVersionTextFilePath;
+        private static readonly string DownloadsHost = Environment.GetEnvironmentVariable("REMOTESUPPORT_DOWNLOADS_HOST") ?? "downloads.example";
         internal const string DigitalRiverRegistryKey = @"HKEY_CURRENT_USER\Software\Digital River";
         internal const string RemoteSupportRegistryKey = @"HKEY_CURRENT_USER\Software\Digital River\RemoteSupport";
         public static OperatingSystemName OSName = OperatingSystemName.Windows;
@@ -80,12 +81,12 @@ namespace Common.Client
                 switch (OSName)
                 {
                     case OperatingSystemName.Windows:
-                        latestVersionAvailableUrl = Protocol + "downloads.example/remotesupportv3/RemoteSupport-version.txt";
+                        latestVersionAvailableUrl = Protocol + DownloadsHost + "/remotesupportv3/RemoteSupport-version.txt";
                         break;
 
 
                     case OperatingSystemName.MacOs:
-                        latestVersionAvailableUrl = Protocol + "downloads.example/remotesupportv3/macos/RemoteSupport-version.txt";
+                        latestVersionAvailableUrl = Protocol + DownloadsHost + "/remotesupportv3/macos/RemoteSupport-version.txt";
                         break;
 
                     default:
@@ -120,7 +121,7 @@ namespace Common.Client
                 {
                     case OperatingSystemName.Windows:
                     {
-                        url = Protocol + "downloads.example/remotesupportv3/data/RemoteSupport.exe";
+                        url = Protocol + DownloadsHost + "/remotesupportv3/data/RemoteSupport.exe";
 
                         if (IsRebranded)
                             break;
@@ -130,7 +131,7 @@ namespace Common.Client
                     }
 
                     case OperatingSystemName.MacOs:
-                        url = Protocol + "downloads.example/remotesupportv3/macos/MelvoVoRemoteSupportInstaller.dmg";
+                        url = Protocol + DownloadsHost + "/remotesupportv3/macos/MelvoVoRemoteSupportInstaller.dmg";
                         break;
 
                     default:

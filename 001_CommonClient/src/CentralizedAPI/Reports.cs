@@ -1,0 +1,6 @@
+namespace CentralizedAPI.Reports
+{
+    public class DetailedSession
+    {
+    }
+}

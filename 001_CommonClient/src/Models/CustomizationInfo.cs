@@ -1,0 +1,7 @@
+namespace Common.Client.Models
+{
+    public class CustomizationInfo
+    {
+        public const int DefaultPasswordLength = 4;
+    }
+}
