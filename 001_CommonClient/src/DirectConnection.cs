@@ -694,9 +694,9 @@ namespace Common.Client
                                     // Answer with an acknowledge
                                     var packetSha256 = SecretHelper.ComputeSha256Hash(mess.GetRawMessage());
                                     var ack = new AckMessage(packetSha256);
-                                    var encryptedMessage = new EncryptedMessage(ack);
+                                    var encryptedAck = new EncryptedMessage(ack);
 
-                                    Listener.Client.SendTo(encryptedMessage.GetRawMessage(),
+                                    Listener.Client.SendTo(encryptedAck.GetRawMessage(),
                                         senderIpEndpoint);
                                 }
 

@@ -1,0 +1,6 @@
+namespace Common.Client
+{
+    public enum WindowsKeys
+    {
+    }
+}
