@@ -29,6 +29,14 @@ namespace Common.Client
         PanSW = 24,
         PanWest = 25,
         Hand = 26,
-        Arrow = 27
+        Arrow = 27,
+        Pan = 28,
+        PenWindowsInk = 29,
+        Zoom = 30,
+        PenWindowsPencil = 31,
+        PenWindowsArrow = 32,
+        MiddlePanEastWest = 33,
+        MiddlePanNorthSouth = 34,
+        MiddlePanNorthEastSouthWest = 35
     }
 }

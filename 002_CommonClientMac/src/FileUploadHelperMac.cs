@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using Common.Client.Helpers;
-using Common.Client.Models.ConnectionInfo;
+using static Common.Client.Models.ConnectionInfo;
 
 namespace Common.Client.Mac 
 {

@@ -107,7 +107,7 @@ namespace Common.Client.Mac
                                 SessionRecorder.SetScreenPicture(CurrentOriginalImage);
                             }
 
-                            if (!VideoRecordingState.Stopped.Equals(SessionRecorder.Recorder.RecordingState) &&
+                            if (!VideoRecordingState.NotRecording.Equals(SessionRecorder.Recorder.RecordingState) &&
                                 !VideoRecordingState.Paused.Equals(SessionRecorder.Recorder.RecordingState))
                             {
                                 ThreadPool.QueueUserWorkItem(new WaitCallback((state) =>

@@ -50,7 +50,7 @@ namespace Common.Client.Mac
         private long currentlyRecording = 0;
         private long currentIndex = 0;
         private long lastIndex = 0;
-        private VideoRecordingState _recordingState = VideoRecordingState.Stopped;
+        private VideoRecordingState _recordingState = VideoRecordingState.NotRecording;
         public VideoRecordingState RecordingState
         {
             get => _recordingState;
@@ -58,7 +58,7 @@ namespace Common.Client.Mac
             {
                 _recordingState = value;
 
-                if (_recordingState.Equals(VideoRecordingState.Stopped))
+                if (_recordingState.Equals(VideoRecordingState.NotRecording))
                 {
                     Interlocked.Exchange(ref lastIndex, 0);
                     Interlocked.Exchange(ref currentIndex, 0);
@@ -127,7 +127,7 @@ namespace Common.Client.Mac
                     {
                         var recordedImage = (RecordedImage)image;
 
-                        if (VideoRecordingState.RecordingStarted.Equals(RecordingState) ||
+                        if (VideoRecordingState.GoingToRecord.Equals(RecordingState) ||
                             VideoRecordingState.Recording.Equals(RecordingState))
                         {
                             ImagesToRecord.TryRemove(index, out _);
@@ -177,7 +177,7 @@ namespace Common.Client.Mac
 
                     switch (RecordingState)
                     {
-                        case VideoRecordingState.RecordingStarted:
+                        case VideoRecordingState.GoingToRecord:
                             if (!CanRecord)
                             {
                                 Initialize(
@@ -263,8 +263,8 @@ namespace Common.Client.Mac
         {
             switch (state)
             {
-                case VideoRecordingState.RecordingStarted:
-                    RecordingState = VideoRecordingState.RecordingStarted;
+                case VideoRecordingState.GoingToRecord:
+                    RecordingState = VideoRecordingState.GoingToRecord;
                     IsRecording = true;
                     break;
                 case VideoRecordingState.Paused:
@@ -272,8 +272,8 @@ namespace Common.Client.Mac
                     IsRecording = false;
                     recordingTimestampOffset = currentRecordingTimestamp;
                     break;
-                case VideoRecordingState.Stopped:
-                    RecordingState = VideoRecordingState.Stopped;
+                case VideoRecordingState.NotRecording:
+                    RecordingState = VideoRecordingState.NotRecording;
                     IsRecording = false;
                     StopRecording();
                     return Save();
@@ -338,7 +338,8 @@ namespace Common.Client.Mac
                     System.Threading.Thread.Sleep(500);
                 }
 
-                recordingThread?.Abort();
+                RecordImageEvent.Set();
+                recordingThread?.Join();
             }
 
             screenshotEncoder?.Dispose();

@@ -40,13 +40,13 @@ namespace Common.Client.Mac.Helpers
 		/// arrow cursor.
 		/// </summary>
 		private static Dictionary<CursorType, IntPtr> windowsToMacCursorDict = new Dictionary<CursorType, IntPtr> {
-			{ CursorType.None, NSCursor.ArrowCursor.Handle },
+			{ CursorType.Default, NSCursor.ArrowCursor.Handle },
 			{ CursorType.AppStarting, NSCursor.ArrowCursor.Handle },
 			{ CursorType.Cross, NSCursor.CrosshairCursor.Handle },
 			{ CursorType.IBeam, NSCursor.IBeamCursor.Handle },
-			{ CursorType.NoMoveHorizontal, NSCursor.ArrowCursor.Handle },
-			{ CursorType.NoMoveVertical, NSCursor.ArrowCursor.Handle },
-			{ CursorType.NotAllowed, NSCursor.ArrowCursor.Handle },
+			{ CursorType.NoMoveHoriz, NSCursor.ArrowCursor.Handle },
+			{ CursorType.NoMoveVert, NSCursor.ArrowCursor.Handle },
+			{ CursorType.No, NSCursor.ArrowCursor.Handle },
 			{ CursorType.Pan, NSCursor.ResizeUpDownCursor.Handle },
 			{ CursorType.PenWindowsInk, NSCursor.ArrowCursor.Handle },
 			{ CursorType.SizeAll, NSCursor.ResizeLeftRightCursor.Handle },
@@ -55,18 +55,18 @@ namespace Common.Client.Mac.Helpers
 			{ CursorType.SizeNWSE, NSCursor.ArrowCursor.Handle },
 			{ CursorType.SizeWE, NSCursor.ArrowCursor.Handle },
 			{ CursorType.UpArrow, NSCursor.ArrowCursor.Handle },
-			{ CursorType.Wait, NSCursor.ArrowCursor.Handle },
+			{ CursorType.WaitCursor, NSCursor.ArrowCursor.Handle },
 			{ CursorType.Zoom, NSCursor.ArrowCursor.Handle },
 			{ CursorType.PenWindowsPencil, NSCursor.ArrowCursor.Handle },
 			{ CursorType.PenWindowsArrow, NSCursor.ArrowCursor.Handle },
-			{ CursorType.MiddlePanEast, NSCursor.ArrowCursor.Handle },
+			{ CursorType.PanEast, NSCursor.ArrowCursor.Handle },
 			{ CursorType.MiddlePanEastWest, NSCursor.ArrowCursor.Handle },
-			{ CursorType.MiddlePanNorthEast, NSCursor.ArrowCursor.Handle },
+			{ CursorType.PanNE, NSCursor.ArrowCursor.Handle },
 			{ CursorType.MiddlePanNorthEastSouthWest, NSCursor.ArrowCursor.Handle },
-			{ CursorType.MiddlePanNorth, NSCursor.ArrowCursor.Handle },
+			{ CursorType.PanNorth, NSCursor.ArrowCursor.Handle },
 			{ CursorType.MiddlePanNorthSouth, NSCursor.ArrowCursor.Handle },
-			{ CursorType.MiddlePanNorthWest, NSCursor.ArrowCursor.Handle },
-			{ CursorType.Link, NSCursor.PointingHandCursor.Handle }, 
+			{ CursorType.PanNW, NSCursor.ArrowCursor.Handle },
+			{ CursorType.Hand, NSCursor.PointingHandCursor.Handle }, 
 		};
 
 

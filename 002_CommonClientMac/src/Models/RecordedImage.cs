@@ -6,7 +6,6 @@ using System;
 using AppKit;
 using Common.Client.Interfaces;
 using IntPtr = System.IntPtr;
-using nint = System.nint;
 using Common.Client.Mac.Helpers;
 
 namespace Common.Client.Mac.Models
