@@ -1,0 +1,1 @@
+global using nfloat = System.Runtime.InteropServices.NFloat;
