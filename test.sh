@@ -15,6 +15,32 @@ sh stubs/libvpxcpp/build.sh stubs/libvpxcpp/bin || exit 1
 dotnet build CommonClient.sln -c Release || exit 1
 
 rm -rf "$WORK" && mkdir -p "$WORK"
+
+# Stand-ins on free loopback ports, HTTPS on a self-signed certificate for localhost and 127.0.0.1
+openssl req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=localhost \
+    -addext "subjectAltName=DNS:localhost,IP:127.0.0.1" \
+    -keyout "$WORK/key.pem" -out "$WORK/cert.pem" 2>/dev/null || exit 1
+pids=()
+trap 'kill "${pids[@]}" 2>/dev/null; wait' EXIT
+start() # log name, then the stand-in's dll and arguments; waits for its "Listening on" line into $listening
+{
+    local log="$WORK/$1.log"
+    shift
+    dotnet "$@" >"$log" 2>&1 &
+    pids+=($!)
+    for _ in $(seq 300); do
+        listening=$(sed -n 's/^Listening on //p' "$log")
+        [ -n "$listening" ] && return 0
+        sleep 0.1
+    done
+    cat "$log"
+    return 1
+}
+start api stubs/Api/bin/Release/net10.0/ApiStandIn.dll --cert "$WORK/cert.pem" --key "$WORK/key.pem" --version 9.9.9.9 || exit 1
+export REMOTESUPPORT_API_URL=$listening REMOTESUPPORT_DOWNLOADS_HOST=${listening#https://}
+start time stubs/TimeServer/bin/Release/net10.0/TimeServer.dll --ahead-ms 5000 || exit 1
+export REMOTESUPPORT_TIME_SERVER=$listening SSL_CERT_FILE="$WORK/cert.pem"
+
 status=0
 dotnet test CommonClient.sln -c Release --no-build || status=1
 exit $status
