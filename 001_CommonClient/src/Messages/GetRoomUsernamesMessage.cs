@@ -19,7 +19,7 @@ namespace Common.Client.Messages
             RoomUsernames = roomUsernames;
         }
 
-        public override MessageType Type { get { return MessageType.SharerConnection; } }
+        public override MessageType Type { get { return MessageType.GetRoomUsernames; } }
 
         public override byte[] GetRawMessage()
         {
