@@ -12,7 +12,7 @@ using Xunit;
 namespace CommonClient.Tests
 {
     // Against the time stand-in that test.sh starts 5000 ms ahead of this clock (REMOTESUPPORT_TIME_SERVER)
-    [Collection("Process-wide state")]
+    [Collection("Process state")]
     public class NetworkTimeTests
     {
         const double Lead = 5000;

@@ -1,26 +1,53 @@
-using Common.Client;
-using System;
 using System.IO;
+using Common.Client;
+using Common.Client.Models;
 using Xunit;
 
 namespace CommonClient.Tests
 {
-    // Against the downloads host that test.sh starts (REMOTESUPPORT_DOWNLOADS_HOST, the API stand-in)
-    [Collection("Process-wide state")]
+    public class PasswordTests
+    {
+        [Fact]
+        public void PasswordsUseOnlyUnambiguousCharacters()
+        {
+            Assert.Matches("^[A-HKMNP-Z1-9]{200}$", Password.Generate(200));
+            Assert.Equal(4, Password.Generate().Length);
+            Assert.Equal("", Password.Generate(0));
+        }
+    }
+
+    [Collection("Process state")]
     public class ProductTests
     {
         [Fact]
-        public void IsUpdateNeeded_ComparesRemoteSupportVersionFileWithTheLatestVersion()
+        public void CurrentVersionComesFromTheVersionFileBesideTheApp()
         {
-            var latest = Product.LatestVersionAvailable;
-            var path = Path.Combine(Environment.CurrentDirectory, "RemoteSupport-version.txt");
+            Assert.Equal("0.0.0.0", Product.CurrentVersion);
+            var file = Path.Combine(Directory.GetCurrentDirectory(), "RemoteSupport-version.txt");
+            File.WriteAllText(file, "3.2.1.0\r\n");
             try
             {
-                File.WriteAllText(path, "1.0.0.0\n");
+                Assert.Equal("3.2.1.0", Product.CurrentVersion);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        // Against the downloads host that test.sh starts (REMOTESUPPORT_DOWNLOADS_HOST, the API stand-in)
+        [Fact]
+        public void IsUpdateNeededComparesTheVersionFileWithTheLatestVersion()
+        {
+            var latest = Product.LatestVersionAvailable;
+            var file = Path.Combine(Directory.GetCurrentDirectory(), "RemoteSupport-version.txt");
+            try
+            {
+                File.WriteAllText(file, "1.0.0.0\n");
                 Assert.True(Product.IsUpdateNeeded(out var latestVersionAvailable));
                 Assert.Equal(latest, latestVersionAvailable);
 
-                File.WriteAllText(path, latest);
+                File.WriteAllText(file, latest);
                 Assert.False(Product.IsUpdateNeeded(out _));
 
                 // The host does not answer for the Windows version file
@@ -31,7 +58,23 @@ namespace CommonClient.Tests
             finally
             {
                 Product.OSName = OperatingSystemName.MacOs;
-                File.Delete(path);
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void ProductIsRebrandedWhenItsNameIsAnother()
+        {
+            var name = Product.Name;
+            try
+            {
+                Assert.False(Product.IsRebranded);
+                Product.Name = "Acme Desk Help";
+                Assert.True(Product.IsRebranded);
+            }
+            finally
+            {
+                Product.Name = name;
             }
         }
     }

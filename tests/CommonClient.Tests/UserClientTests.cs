@@ -15,7 +15,7 @@ using Xunit;
 namespace CommonClient.Tests
 {
     // Against the API stand-in that test.sh starts (REMOTESUPPORT_API_URL)
-    [Collection("Process-wide state")]
+    [Collection("Process state")]
     public class UserClientTests
     {
         // What the client sends where its own types hold no members (the caller's data)
