@@ -15,6 +15,23 @@ sh stubs/libvpxcpp/build.sh stubs/libvpxcpp/bin || exit 1
 dotnet build CommonClient.sln -c Release || exit 1
 
 rm -rf "$WORK" && mkdir -p "$WORK"
+
+# --- Relay stand-in: a certificate for localhost and 127.0.0.1 (trusted by the client side through
+# SSL_CERT_FILE) and the relay on a free loopback port; the reconnect test starts its own relay
+# from REMOTESUPPORT_TEST_RELAY_DLL.
+openssl req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=localhost \
+    -addext subjectAltName=DNS:localhost,IP:127.0.0.1 \
+    -keyout "$WORK/key.pem" -out "$WORK/cert.pem" 2>/dev/null || exit 1
+export SSL_CERT_FILE="$WORK/cert.pem" REMOTESUPPORT_TEST_KEY_FILE="$WORK/key.pem"
+export REMOTESUPPORT_TEST_RELAY_DLL="$ROOT/stubs/Relay/bin/Release/net10.0/Relay.dll"
+export REMOTESUPPORT_TEST_RELAY_HOST=localhost
+export REMOTESUPPORT_TEST_RELAY_PORT=$(python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])')
+dotnet "$REMOTESUPPORT_TEST_RELAY_DLL" "$REMOTESUPPORT_TEST_RELAY_PORT" "$SSL_CERT_FILE" "$REMOTESUPPORT_TEST_KEY_FILE" >"$WORK/relay.log" 2>&1 &
+relay_pid=$!
+trap 'kill $relay_pid 2>/dev/null' EXIT
+for _ in $(seq 50); do grep -q listening "$WORK/relay.log" && break; sleep 0.2; done
+grep -q listening "$WORK/relay.log" || { cat "$WORK/relay.log"; exit 1; }
+# --- end of relay stand-in
 status=0
 dotnet test CommonClient.sln -c Release --no-build || status=1
 exit $status

@@ -113,6 +113,7 @@ namespace Common.Client
             {
                 chatMessageDisplayer.DisplayChatMessage(Lang.Translate("V1", "System"), Lang.Translate("V1", "ConnectedToRelayServer"), false);
             }
+            isListening = true;
             // If we are the viewer, send the room type to the sharer
             if (ConnectionInfo.ConnectionRole.Viewer.Equals(info.Role) && (!isWakingOnLan | isWolFirstAttempt))
             {
@@ -120,7 +121,6 @@ namespace Common.Client
                 GetRoomUsernamesMessage message = new GetRoomUsernamesMessage(GetRoomUsernamesReason.UpdateRoomUserList, null);
                 SendMessage(message);
             }
-            isListening = true;
             relayListener = new Thread(() => Listen())
             {
                 IsBackground = true,
