@@ -253,7 +253,7 @@ namespace Common.Client.Mac
             firstMessageSegmentTime = recordedImage.Timestamp;
 
             // Reset current index
-            Interlocked.Exchange(ref currentIndex, lastIndex);
+            Interlocked.Exchange(ref currentIndex, lastIndex - 1);
 
             DoRecord(recordedImage);
         }
