@@ -17,16 +17,20 @@ dotnet build CommonClient.sln -c Release || exit 1
 rm -rf "$WORK" && mkdir -p "$WORK"
 
 # Stand-ins on free loopback ports, HTTPS on a self-signed certificate for localhost and 127.0.0.1
+# (and the API stand-in's address in the direct-link namespace below)
+direct_net=10.201.0
 openssl req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=localhost \
-    -addext "subjectAltName=DNS:localhost,IP:127.0.0.1" \
+    -addext "subjectAltName=DNS:localhost,IP:127.0.0.1,IP:$direct_net.1" \
     -keyout "$WORK/key.pem" -out "$WORK/cert.pem" 2>/dev/null || exit 1
 pids=()
-trap 'kill "${pids[@]}" 2>/dev/null; wait' EXIT
+netns=remotesupport-direct-$$
+trap 'kill "${pids[@]}" 2>/dev/null; wait; ip netns del "$netns" 2>/dev/null' EXIT
+trap 'exit 1' INT TERM
 start() # log name, then the stand-in's dll and arguments; waits for its "Listening on" line into $listening
 {
     local log="$WORK/$1.log"
     shift
-    dotnet "$@" >"$log" 2>&1 &
+    ${in_netns:-} dotnet "$@" >"$log" 2>&1 &
     pids+=($!)
     for _ in $(seq 300); do
         listening=$(sed -n 's/^Listening on //p' "$log")
@@ -42,5 +46,19 @@ start time stubs/TimeServer/bin/Release/net10.0/TimeServer.dll --ahead-ms 5000 |
 export REMOTESUPPORT_TIME_SERVER=$listening SSL_CERT_FILE="$WORK/cert.pem"
 
 status=0
-dotnet test CommonClient.sln -c Release --no-build || status=1
+dotnet test CommonClient.sln -c Release --no-build --filter "Category!=Direct" || status=1
+
+# Direct-link tests (DirectConnection takes the first non-loopback interface): inside a network namespace
+# of their own, whose veth pair has both ends in it with two addresses of one subnet, and with an API
+# stand-in of its own there (it tells the public address); nothing leaves the namespace.
+ip netns add "$netns" || exit 1
+ip -n "$netns" link add direct0 type veth peer name direct1 || exit 1
+ip -n "$netns" addr add "$direct_net.1/24" dev direct0 && ip -n "$netns" addr add "$direct_net.2/24" dev direct1 || exit 1
+for link in lo direct0 direct1; do
+    ip -n "$netns" link set "$link" up || exit 1
+done
+in_netns="ip netns exec $netns" start api-direct stubs/Api/bin/Release/net10.0/ApiStandIn.dll \
+    --cert "$WORK/cert.pem" --key "$WORK/key.pem" --address "$direct_net.1" || exit 1
+REMOTESUPPORT_API_URL=$listening ip netns exec "$netns" \
+    dotnet test tests/CommonClientMac.Tests -c Release --no-build --filter Category=Direct || status=1
 exit $status

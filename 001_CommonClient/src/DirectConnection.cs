@@ -170,11 +170,11 @@ namespace Common.Client
 
         public DirectConnection(Action<string> logger, Action<GenericMessage> processDirectMessage, Action<DirectConnectionEvent> connectionStatusChangedDel)
         {
-            LoadNetworkInfo();
-
             this.log = logger;
             this.OnDirectConnectionStatusChanged = connectionStatusChangedDel;
             this.ProcessDirectMessage = processDirectMessage;
+
+            LoadNetworkInfo();
 
             // init people
             Peers = new ConcurrentDictionary<Guid, Peer>();
@@ -603,6 +603,10 @@ namespace Common.Client
                 while (IsListening && !ListenerCancellationTokenSource.IsCancellationRequested)
                 {
                     var bytesReceived = Listener.Client.ReceiveFrom(rawMessage, ref senderEndPoint);
+                    if (bytesReceived < GenericMessage.CommonHeaderLength)
+                    {
+                        continue; // closing the listener ends the wait with an empty read
+                    }
 
                     var bytes = new byte[bytesReceived];
                     Buffer.BlockCopy(rawMessage, 0, bytes, 0, bytesReceived);
