@@ -45,6 +45,16 @@ export REMOTESUPPORT_API_URL=$listening REMOTESUPPORT_DOWNLOADS_HOST=${listening
 start time stubs/TimeServer/bin/Release/net10.0/TimeServer.dll --ahead-ms 5000 || exit 1
 export REMOTESUPPORT_TIME_SERVER=$listening SSL_CERT_FILE="$WORK/cert.pem"
 
+# The relay on a free loopback port; the reconnect test starts its own relay from REMOTESUPPORT_TEST_RELAY_DLL
+export REMOTESUPPORT_TEST_KEY_FILE="$WORK/key.pem"
+export REMOTESUPPORT_TEST_RELAY_DLL="$ROOT/stubs/Relay/bin/Release/net10.0/Relay.dll"
+export REMOTESUPPORT_TEST_RELAY_HOST=localhost
+export REMOTESUPPORT_TEST_RELAY_PORT=$(python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])')
+dotnet "$REMOTESUPPORT_TEST_RELAY_DLL" "$REMOTESUPPORT_TEST_RELAY_PORT" "$SSL_CERT_FILE" "$REMOTESUPPORT_TEST_KEY_FILE" >"$WORK/relay.log" 2>&1 &
+pids+=($!)
+for _ in $(seq 50); do grep -q listening "$WORK/relay.log" && break; sleep 0.2; done
+grep -q listening "$WORK/relay.log" || { cat "$WORK/relay.log"; exit 1; }
+
 status=0
 dotnet test CommonClient.sln -c Release --no-build --filter "Category!=Direct" || status=1
 
