@@ -16,6 +16,17 @@ namespace CommonClient.Tests
             Assert.DoesNotMatch(new Regex("[A-Z]{12,}|%PRODUCT%"), text);
         }
 
+        [Fact]
+        public void EnglishIsTheCurrentLanguageWhenTheChosenOneIsMissing()
+        {
+            Assert.Equal("English", Lang.AvailableLangs["en"].Name);
+            Lang.Current = "xx";
+            Assert.Equal("en", Lang.Current);
+            Assert.Equal("Connected to the relay server.", Lang.Translate("V1", "ConnectedToRelayServer"));
+            Assert.Equal("NOSUCHKEY", Lang.Translate("V1", "NoSuchKey"));
+            Lang.Current = "";
+        }
+
         [Theory]
         [InlineData("RELAY", "bob JOINED", "System", "bob has joined the room.")]
         [InlineData("RELAY", "bob LEFT", "System", "bob has left the room.")]

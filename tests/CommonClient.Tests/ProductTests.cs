@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using Common.Client;
 using Common.Client.Models;
@@ -13,6 +14,14 @@ namespace CommonClient.Tests
             Assert.Matches("^[A-HKMNP-Z1-9]{200}$", Password.Generate(200));
             Assert.Equal(4, Password.Generate().Length);
             Assert.Equal("", Password.Generate(0));
+        }
+
+        [Fact]
+        public void SharerPasswordIsGeneratedOnceAtTheCustomizedLength()
+        {
+            var password = SharerCredentials.MyPassword;
+            Assert.Matches("^[A-HKMNP-Z1-9]{" + SharerCredentials.PasswordLength + "}$", password);
+            Assert.Equal(password, SharerCredentials.MyPassword);
         }
     }
 
@@ -69,12 +78,17 @@ namespace CommonClient.Tests
             try
             {
                 Assert.False(Product.IsRebranded);
+                Assert.Equal("https://" + Environment.GetEnvironmentVariable("REMOTESUPPORT_DOWNLOADS_HOST") + "/remotesupportv3/macos/MelvoVoRemoteSupportInstaller.dmg", Product.DownloadUrl);
+                Product.OSName = OperatingSystemName.Windows;
+                Assert.EndsWith("/remotesupportv3/RemoteSupport.exe", Product.DownloadUrl);
                 Product.Name = "Acme Desk Help";
                 Assert.True(Product.IsRebranded);
+                Assert.EndsWith("/remotesupportv3/data/RemoteSupport.exe", Product.DownloadUrl);
             }
             finally
             {
                 Product.Name = name;
+                Product.OSName = OperatingSystemName.MacOs;
             }
         }
     }

@@ -14,6 +14,7 @@ using Common.Client.Interfaces;
 using Common.Client.Mac;
 using Common.Client.Messages;
 using Common.Client.Models;
+using Common.Client.Settings;
 using Xunit;
 using Role = Common.Client.Models.ConnectionInfo.ConnectionRole;
 
@@ -199,6 +200,23 @@ namespace CommonClientMac.Tests
             viewer.Dispose();
             sharer.WaitFor("System: bob has left the room.");
             sharer.WaitFor<NoViewerLeftRelayMessage>();
+        }
+
+        [Fact]
+        public void ScreenshotEncoderSendsItsFramesThroughTheRelay()
+        {
+            using var sharer = new Peer(Role.Sharer, room, "alice").Connect();
+            using var viewer = new Peer(Role.Viewer, room, "bob").Connect();
+            sharer.WaitFor("System: bob has joined the room.");
+
+            VideoSettings.Init(320, 240);
+            using (var encoder = new MacScreenshotEncoder(sharer.Network, null))
+            {
+                Assert.Equal(0, encoder.Encode(Enumerable.Repeat((byte)128, 320 * 240 * 4).ToArray(), 320, 240, 0, true));
+            }
+            var frame = viewer.WaitFor<ScreenFrameMessage>();
+            Assert.True(frame.IsKeyFrame);
+            Assert.Equal(frame.FrameLength, frame.Data.Length);
         }
 
         [Fact]
