@@ -71,7 +71,7 @@ namespace Common.Client.Helpers
             }
             catch (OperationCanceledException)
             {
-                log(string.Format("Fragmented messages restoring has been cancelled"));
+                log("Fragmented messages restoring has been cancelled");
             }
         }
 

@@ -17,10 +17,7 @@ namespace Common.Client.Helpers
         /// <returns>The hash as 64 lowercase hexadecimal characters</returns>
         public static string ComputeSha256Hash(byte[] bytes)
         {
-            using (var sha256 = SHA256.Create())
-            {
-                return Convert.ToHexString(sha256.ComputeHash(bytes)).ToLowerInvariant();
-            }
+            return Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
         }
 
         /// <summary>
@@ -108,10 +105,7 @@ namespace Common.Client.Helpers
         {
             private static byte[] GetKey(string machineId)
             {
-                using (var sha256 = SHA256.Create())
-                {
-                    return sha256.ComputeHash(Encoding.UTF8.GetBytes(machineId));
-                }
+                return SHA256.HashData(Encoding.UTF8.GetBytes(machineId));
             }
 
             /// <returns>The encrypted text in base64</returns>

@@ -30,97 +30,50 @@ namespace Common.Client.Models
 
             try
             {
+                string computed = null;
                 switch (specialParamParts[0])
                 {
                     case SpecialParamType.Registry:
-                    {
-                        if (specialParamParts.Length != 3 || systemInfoHelper == null)
+                        if (specialParamParts.Length == 3 && systemInfoHelper != null)
                         {
-                            return false;
+                            computed = systemInfoHelper.RegRead(specialParamParts[1], specialParamParts[2], null)?.ToString();
                         }
-
-                        var registryValue = systemInfoHelper.RegRead(specialParamParts[1], specialParamParts[2], null);
-                        if (registryValue == null)
-                        {
-                            return false;
-                        }
-
-                        value = registryValue.ToString();
-                        return true;
-                    }
+                        break;
 
                     case SpecialParamType.FileVersion:
-                    {
-                        if (specialParamParts.Length != 2 || !File.Exists(specialParamParts[1]))
+                        if (specialParamParts.Length == 2 && File.Exists(specialParamParts[1]))
                         {
-                            return false;
+                            computed = FileVersionInfo.GetVersionInfo(specialParamParts[1]).FileVersion;
                         }
-
-                        var fileVersion = FileVersionInfo.GetVersionInfo(specialParamParts[1]).FileVersion;
-                        if (fileVersion == null)
-                        {
-                            return false;
-                        }
-
-                        value = fileVersion;
-                        return true;
-                    }
+                        break;
 
                     case SpecialParamType.Environment:
-                    {
-                        if (specialParamParts.Length != 2)
+                        if (specialParamParts.Length == 2)
                         {
-                            return false;
+                            computed = Environment.GetEnvironmentVariable(specialParamParts[1]);
                         }
-
-                        var environmentValue = Environment.GetEnvironmentVariable(specialParamParts[1]);
-                        if (environmentValue == null)
-                        {
-                            return false;
-                        }
-
-                        value = environmentValue;
-                        return true;
-                    }
+                        break;
 
                     case SpecialParamType.FileLine:
-                    {
                         int lineNumber;
-                        if (specialParamParts.Length != 3 || !int.TryParse(specialParamParts[2], out lineNumber) || lineNumber < 1 || !File.Exists(specialParamParts[1]))
+                        if (specialParamParts.Length == 3 && int.TryParse(specialParamParts[2], out lineNumber) && lineNumber >= 1 && File.Exists(specialParamParts[1]))
                         {
-                            return false;
+                            computed = File.ReadLines(specialParamParts[1]).Skip(lineNumber - 1).FirstOrDefault();
                         }
-
-                        var line = File.ReadLines(specialParamParts[1]).Skip(lineNumber - 1).FirstOrDefault();
-                        if (line == null)
-                        {
-                            return false;
-                        }
-
-                        value = line;
-                        return true;
-                    }
+                        break;
 
                     case SpecialParamType.Ini:
-                    {
                         IniData iniData;
-                        if (specialParamParts.Length != 4 || !TryReadIniFile(specialParamParts[1], out iniData))
+                        if (specialParamParts.Length == 4 && TryReadIniFile(specialParamParts[1], out iniData)
+                            && iniData.Sections.ContainsSection(specialParamParts[2]) && iniData[specialParamParts[2]].ContainsKey(specialParamParts[3]))
                         {
-                            return false;
+                            computed = iniData[specialParamParts[2]][specialParamParts[3]];
                         }
-
-                        if (!iniData.Sections.ContainsSection(specialParamParts[2]) || !iniData[specialParamParts[2]].ContainsKey(specialParamParts[3]))
-                        {
-                            return false;
-                        }
-
-                        value = iniData[specialParamParts[2]][specialParamParts[3]];
-                        return true;
-                    }
-
-                    default:
-                        return false;
+                        break;
                 }
+
+                value = computed ?? string.Empty;
+                return computed != null;
             }
             catch (Exception ex)
             {
