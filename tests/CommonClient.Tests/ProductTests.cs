@@ -56,13 +56,13 @@ namespace CommonClient.Tests
                 Assert.True(Product.IsUpdateNeeded(out var latestVersionAvailable));
                 Assert.Equal(latest, latestVersionAvailable);
 
+                // The Windows version file
+                Product.OSName = OperatingSystemName.Windows;
+                Assert.True(Product.IsUpdateNeeded(out latestVersionAvailable));
+                Assert.Equal(latest, latestVersionAvailable);
+
                 File.WriteAllText(file, latest);
                 Assert.False(Product.IsUpdateNeeded(out _));
-
-                // The host does not answer for the Windows version file
-                Product.OSName = OperatingSystemName.Windows;
-                Assert.False(Product.IsUpdateNeeded(out latestVersionAvailable));
-                Assert.Equal("0.0.0.0", latestVersionAvailable);
             }
             finally
             {

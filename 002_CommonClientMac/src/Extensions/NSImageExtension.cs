@@ -61,8 +61,8 @@ namespace Common.Client.Mac.Extensions
             }
             else
             {
-                newWidth = wantedWidth * ratio;
-                newHeight = wantedWidth;
+                newWidth = wantedHeight * ratio;
+                newHeight = wantedHeight;
             }
 
             if (newWidth > wantedWidth)
