@@ -531,6 +531,7 @@ namespace Common.Client
                     }
                     response = await client.SendAsync(CreateSignedMessage(HttpMethod.Get, uri));
                 }
+                response.EnsureSuccessStatusCode();
 
                 userInfo = JsonConvert.DeserializeObject<ClientUserInfoResponse>(await response.Content.ReadAsStringAsync());
 

@@ -55,11 +55,9 @@ namespace CommonClient.Tests
 
         static bool Validate(Type unattended, string password) => (bool)unattended.GetMethod("ValidatePassword").Invoke(null, new object[] { password });
 
-        [Fact]
-        public void SettingsAreSavedUnderApplicationsWithEncryptedPasswordsAndReadBack()
+        // Runs the test from a new folder under /Applications, where the settings are saved
+        static void InApplicationsFolder(Action<string> test)
         {
-            Assert.False(GlobalSettings.CanSave);
-
             var applications = "/Applications";
             var createdApplications = !Directory.Exists(applications);
             var folder = Directory.CreateDirectory(Path.Combine(applications, "settings-test-" + Guid.NewGuid().ToString("N"))).FullName;
@@ -67,6 +65,26 @@ namespace CommonClient.Tests
             try
             {
                 Environment.CurrentDirectory = folder;
+                test(folder);
+            }
+            finally
+            {
+                Environment.CurrentDirectory = previousFolder;
+                Directory.Delete(folder, true);
+                if (createdApplications && Directory.GetFileSystemEntries(applications).Length == 0)
+                {
+                    Directory.Delete(applications);
+                }
+            }
+        }
+
+        [Fact]
+        public void SettingsAreSavedUnderApplicationsWithEncryptedPasswordsAndReadBack()
+        {
+            Assert.False(GlobalSettings.CanSave);
+
+            InApplicationsFolder(folder =>
+            {
                 string machineId = null;
 
                 InFreshLibrary((settings, unattended) =>
@@ -96,16 +114,22 @@ namespace CommonClient.Tests
                     Assert.True(Validate(unattended, "s3cret!"));
                     Assert.False(Validate(unattended, "s3cret?"));
                 });
-            }
-            finally
+            });
+        }
+
+        [Fact]
+        public void ASettingsFileThatCannotBeReadIsLeftAsItIs()
+        {
+            InApplicationsFolder(folder =>
             {
-                Environment.CurrentDirectory = previousFolder;
-                Directory.Delete(folder, true);
-                if (createdApplications && Directory.GetFileSystemEntries(applications).Length == 0)
-                {
-                    Directory.Delete(applications);
-                }
-            }
+                var file = Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "settings")).FullName, "global.ini");
+                var unreadable = "[Global\nMachineId=kept\n";
+                File.WriteAllText(file, unreadable, Encoding.Unicode);
+
+                InFreshLibrary((settings, unattended) => Set(settings, "SharerPassword", "sharer-pw"));
+
+                Assert.Equal(unreadable, File.ReadAllText(file, Encoding.Unicode));
+            });
         }
     }
 

@@ -50,6 +50,7 @@ namespace CommonClient.Tests
         [Theory]
         [InlineData("[S]\nKey={Environment|PATH}\n", null)]
         [InlineData("[S]\nKey={FileLine|/nonexistent|1}\n", "{FileLine|/nonexistent|1}")]
+        [InlineData("[S]\nKey=a}b\n", null)]
         [InlineData("[S\nKey=value\n", "cannot parse as an ini file")]
         public void TemplateFormatIsChecked(string template, string error)
         {

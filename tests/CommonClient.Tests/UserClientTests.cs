@@ -70,6 +70,16 @@ namespace CommonClient.Tests
         }
 
         [Fact]
+        public async Task RefreshUserInfo_WhenTheServiceFails_KeepsTheUserInfoItHad()
+        {
+            var userName = await NewUserAsync();
+            await TestRoute("userinfo-fails?username=" + userName);
+            await UserClient.RefreshUserInfoAsync();
+            Assert.False(UserClient.WaitForUserInfo(0));
+            Assert.Equal(userName, UserClient.userInfo.UserName);
+        }
+
+        [Fact]
         public async Task Accounts_RegisterLoginLogoutAndResetPassword()
         {
             await StartAsync();

@@ -83,6 +83,19 @@ namespace CommonClient.Tests
         }
 
         [Fact]
+        public void TextsLongerThanTheirTwoByteLengthComeBackWhole()
+        {
+            var text = new string('é', 40000);
+            var chat = (ChatMessage)ChatMessage.GetMessage(new ChatMessage("alice", text).GetRawMessage());
+            Assert.Equal(("alice", text), (chat.Username, chat.Text));
+            Assert.Equal(text, ((ClipboardMessage)ClipboardMessage.GetMessage(new ClipboardMessage(text).GetRawMessage())).Content);
+            Assert.Equal(text, ((MemoryDumpResponseMessage)MemoryDumpResponseMessage.GetMessage(new MemoryDumpResponseMessage(text).GetRawMessage())).Dump);
+            var output = (UnattendedCommandEventMessage)UnattendedCommandEventMessage.GetMessage(
+                new UnattendedCommandEventMessage(Guid.NewGuid().ToString(), "client", TextType.StandardOutput, text, "/tmp").GetRawMessage());
+            Assert.Equal((text, "/tmp"), (output.Text, output.WorkingDirectory));
+        }
+
+        [Fact]
         public void EncryptedMessageOpensOnlyWithTheSendersKey()
         {
             var holePunch = new HolePunchMessage();

@@ -246,21 +246,34 @@ namespace CommonClientMac.Tests
             new Random(2).NextBytes(small);
             File.WriteAllBytes(Path.Combine(source, "big.bin"), big);
             File.WriteAllBytes(Path.Combine(source, "small.txt"), small);
+            File.WriteAllBytes(Path.Combine(source, "empty.txt"), new byte[0]);
 
             using var sharer = new Peer(Role.Sharer, room, "alice").Connect();
             using var viewer = new Peer(Role.Viewer, room, "bob").Connect();
             sharer.WaitFor("System: bob has joined the room.");
 
-            var upload = new FileUploadManager(sharer.Network, new List<string> { Path.Combine(source, "big.bin"), Path.Combine(source, "small.txt") });
+            var upload = new FileUploadManager(sharer.Network, new List<string> { Path.Combine(source, "big.bin"), Path.Combine(source, "small.txt"), Path.Combine(source, "empty.txt") });
             double progress = 0;
             upload.OnProgress += (_, e) => { lock (upload) progress = Math.Max(progress, e.Percentage); };
             upload.StartUploading();
             sharer.WaitFor("System: Upload completed for file big.bin");
             sharer.WaitFor("System: Upload completed for file small.txt");
+            sharer.WaitFor("System: Upload completed for file empty.txt");
             Assert.Equal(100, progress);
-            Until(() => File.Exists(Path.Combine(desktop, "big.bin")) && File.Exists(Path.Combine(desktop, "small.txt")));
+            Until(() => new[] { "big.bin", "small.txt", "empty.txt" }.All(name => File.Exists(Path.Combine(desktop, name))));
             Assert.Equal(big, File.ReadAllBytes(Path.Combine(desktop, "big.bin")));
             Assert.Equal(small, File.ReadAllBytes(Path.Combine(desktop, "small.txt")));
+            Assert.Empty(File.ReadAllBytes(Path.Combine(desktop, "empty.txt")));
+
+            // A file another process holds is reported and ends its upload
+            var errors = new List<string>();
+            using (File.Open(Path.Combine(source, "small.txt"), FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                var locked = new FileUploadManager(sharer.Network, new List<string> { Path.Combine(source, "small.txt") }, errors.Add);
+                locked.StartUploading();
+                Until(() => !locked.IsBusy, "the locked file's upload to end");
+            }
+            Assert.StartsWith("Cannot open", Assert.Single(errors));
 
             var cancelled = new FileUploadManager(sharer.Network, new List<string> { Path.Combine(source, "big.bin") });
             cancelled.Cancel();
@@ -268,7 +281,7 @@ namespace CommonClientMac.Tests
             sharer.WaitFor("System: Upload cancelled for file big.bin");
             sharer.Network.SendMessage(new ChatMessage("alice", "after the cancel"));
             viewer.WaitFor("alice: after the cancel");
-            Assert.Equal(new[] { "big.bin", "small.txt" }, Directory.GetFiles(desktop).Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Equal(new[] { "big.bin", "empty.txt", "small.txt" }, Directory.GetFiles(desktop).Select(Path.GetFileName).OrderBy(n => n));
         }
 
         [Fact]

@@ -37,7 +37,8 @@ namespace Common.Client.Messages
         public static GenericMessage GetMessage(byte[] message)
         {
             int usernameLength = message[6] * 256 + message[7];
-            int textLength = message[8] * 256 + message[9];
+            // The text runs to the end of the message, as its two-byte length can't count past 65535
+            int textLength = message.Length - 10 - usernameLength;
             string username = Encoding.UTF8.GetString(message, 10, usernameLength);
             string text = Encoding.UTF8.GetString(message, 10 + usernameLength, textLength);
             var chatMessage = new ChatMessage(username, text);

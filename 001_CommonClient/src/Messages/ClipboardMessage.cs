@@ -30,7 +30,8 @@ namespace Common.Client.Messages
 
         public static GenericMessage GetMessage(byte[] message)
         {
-            int contentLength = message[6] * 256 + message[7];
+            // The content runs to the end of the message, as its two-byte length can't count past 65535
+            int contentLength = message.Length - 8;
             string content = Encoding.UTF8.GetString(message, 8, contentLength);
 
             return new ClipboardMessage(content);

@@ -45,7 +45,8 @@ namespace Common.Client.Messages
                 return null;
             }
 
-            var length = (message[6] * 256) + message[7];
+            // The dump runs to the end of the message, as its two-byte length can't count past 65535
+            var length = message.Length - 8;
 
             if (8 + length > message.Length)
             {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Common.Client.Helpers;
 
 namespace Common.Client.Messages
@@ -12,6 +13,7 @@ namespace Common.Client.Messages
 		private int Length;
 		private int CurrentSequenceRestoredNumber;
 		private int TotalSequenceNumber;
+		private readonly HashSet<int> RestoredSequenceNumbers = new HashSet<int>();
 		internal bool IsRestored => TotalSequenceNumber == CurrentSequenceRestoredNumber;
 		internal byte[] Data;
 		internal string Sha256;
@@ -56,7 +58,11 @@ namespace Common.Client.Messages
 
 			Buffer.BlockCopy(fragmentMessage.Data, 0, Data, (int)offset, fragmentMessage.DataLength);
 
-			CurrentSequenceRestoredNumber++;
+			// A fragment sent twice counts once
+			if (RestoredSequenceNumbers.Add(fragmentMessage.SequenceNumber))
+			{
+				CurrentSequenceRestoredNumber++;
+			}
 		}
 
 		/// <summary>

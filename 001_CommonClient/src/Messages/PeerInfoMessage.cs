@@ -23,7 +23,7 @@ namespace Common.Client.Messages
             string encryptionKey,
             Guid? clientId = null)
         {
-            if (PublicIpAddress != null)
+            if (publicIpAddress != null)
             {
                 PublicIpAddress = publicIpAddress;
             }

@@ -81,7 +81,8 @@ namespace Common.Client.Messages
 			int lengthClientId = message[9] * 256 + message[10];
 			string clientId = lengthClientId > 0 ? System.Text.Encoding.UTF8.GetString(message, 35, lengthClientId) : "";
 
-			int lengthText = message[11] * 256 + message[12];
+			// The text fills what the client id and the working directory leave, as its two-byte length can't count past 65535
+			int lengthText = message.Length - 35 - lengthClientId - (message[13] * 256 + message[14]);
 			string text = lengthText > 0 ? System.Text.Encoding.UTF8.GetString(message, 35 + lengthClientId, lengthText) : "";
 
 			int lengthWorkingDirectory = message[13] * 256 + message[14];

@@ -93,7 +93,19 @@ namespace Common.Client.Models
                 return;
             }
 
-            using (FileStream fileStream = new FileStream(taskItem.FilePathToUpload, FileMode.Open, FileAccess.Read))
+            FileStream fileStream;
+            try
+            {
+                fileStream = new FileStream(taskItem.FilePathToUpload, FileMode.Open, FileAccess.Read);
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+                if (errorLogger != null) errorLogger("Cannot open " + taskItem.FilePathToUpload + ": " + e.Message);
+                countdownEvent.Signal();
+                return;
+            }
+
+            using (fileStream)
             {
                 if (fileStream.Length > Int64.MaxValue)
                 {

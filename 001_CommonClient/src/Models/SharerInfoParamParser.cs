@@ -70,7 +70,7 @@ namespace Common.Client.Models
                     openBracketsIndices.Push(charIndex);
                 }
 
-                if (characters[charIndex] == '}')
+                if (characters[charIndex] == '}' && openBracketsIndices.Count > 0)
                 {
                     closeBracketIndex = openBracketsIndices.Pop();
 

@@ -67,6 +67,13 @@ namespace Common.Client.Models
             Directory.CreateDirectory(Path.GetDirectoryName(DestinationFilePath));
             if (File.Exists(PendingFilePath)) File.Delete(PendingFilePath);
             stream = new FileStream(PendingFilePath, FileMode.Append, FileAccess.Write, FileShare.None);
+            if (Length == 0)
+            {
+                // An empty file has no parts to wait for
+                stream.Close();
+                File.Move(PendingFilePath, DestinationFilePath);
+                return;
+            }
             stream.Seek(Length - 1, SeekOrigin.Begin);
             stream.WriteByte(0);
         }

@@ -84,6 +84,8 @@ namespace Common.Client.Settings
             catch (Exception e)
             {
                 log.Error("An error occurred while reloading global settings", e);
+                // Keep the settings file that could not be read: saving the defaults would overwrite it
+                CanSave = false;
             }
         }
 
