@@ -110,12 +110,13 @@ namespace Common.Client.Mac
                             if (!VideoRecordingState.NotRecording.Equals(SessionRecorder.Recorder.RecordingState) &&
                                 !VideoRecordingState.Paused.Equals(SessionRecorder.Recorder.RecordingState))
                             {
+                                var decodedImage = image;
                                 ThreadPool.QueueUserWorkItem(new WaitCallback((state) =>
                                 {
                                     // Move this image to the recorder
                                     long imageIndex = (long)state;
 
-                                    var imageClone = CurrentOriginalImage.Copy() as NSImage;
+                                    var imageClone = decodedImage.Copy() as NSImage;
 
                                     if (imageClone != null)
                                     {

@@ -197,7 +197,7 @@ namespace Common.Client.Mac
                 }
                 catch (Exception e)
                 {
-                    Console.WriteLine("An error occurred during recorded image processing", e);
+                    Console.WriteLine("An error occurred during recorded image processing: {0}", e);
                 }
                 finally
                 {

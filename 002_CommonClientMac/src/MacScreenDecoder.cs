@@ -81,7 +81,7 @@ namespace  Common.Client.Mac
             }
             catch (Exception e)
             {
-                Console.WriteLine("An exception occurred while generating NSImage from argb array", e);
+                Console.WriteLine("An exception occurred while generating NSImage from argb array: {0}", e);
                 return null;
             }
         }

@@ -72,9 +72,9 @@ namespace CommonClientMac.Tests
         }
 
         /// <summary>
-        /// Frames as a sharer's encoder sends them: 64 by 48, ids from 1, the first a key frame.
+        /// Frames as a sharer's encoder sends them: 64 by 48 (Capture, or the given picture of each), ids from 1, the first a key frame.
         /// </summary>
-        public static List<ScreenFrameMessage> Frames(int count, Func<int, DateTime> sentTime = null)
+        public static List<ScreenFrameMessage> Frames(int count, Func<int, DateTime> sentTime = null, Func<int, NSImage> picture = null)
         {
             var frames = new List<ScreenFrameMessage>();
             long keyFrameId = 0;
@@ -86,7 +86,7 @@ namespace CommonClientMac.Tests
             var capture = Capture(64, 48);
             for (int i = 0; i < count; i++)
             {
-                encoder.Encode(capture, i, false);
+                encoder.Encode(picture?.Invoke(i) ?? capture, i, false);
             }
             encoder.Dispose();
             return frames;
@@ -145,9 +145,15 @@ namespace CommonClientMac.Tests
 
         public IRecorder<NSImage> Recorder { get; }
 
+        /// <summary>
+        /// Called on the decode thread with the number of pictures handed in so far.
+        /// </summary>
+        public Action<int> PictureHandedIn;
+
         public void SetScreenPicture(NSImage image)
         {
             Pictures.Add(image);
+            PictureHandedIn?.Invoke(Pictures.Count);
         }
 
         public IntPtr CurrentCursorHandle => IntPtr.Zero;

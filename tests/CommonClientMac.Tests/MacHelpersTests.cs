@@ -98,6 +98,7 @@ namespace CommonClientMac.Tests
             Assert.Equal("sharer", dictionary[(NSString)"name"].ToString());
 
             Assert.Equal("/Users/me/notes.txt", PathHelper.GetFilePathWithoutPrefix(new NSUrl("file:///Users/me/notes.txt")));
+            Assert.Equal("/Users/me/my notes é.txt", PathHelper.GetFilePathWithoutPrefix(new NSUrl("file:///Users/me/my%20notes%20%C3%A9.txt")));
             Assert.Equal("https://localhost/notes.txt", PathHelper.GetFilePathWithoutPrefix(new NSUrl("https://localhost/notes.txt")));
         }
 

@@ -128,6 +128,42 @@ namespace CommonClientMac.Tests
         }
 
         [Fact]
+        public void RecordsEachDecodedPictureThoughTheNextIsAlreadyShown()
+        {
+            // Red, green, blue then red again (BGRA); the first picture only opens the file
+            var colours = new[] { new byte[] { 0, 0, 255, 255 }, new byte[] { 0, 255, 0, 255 }, new byte[] { 255, 0, 0, 255 }, new byte[] { 0, 0, 255, 255 } };
+            var frames = MacFrames.Frames(4, null, i => MacFrames.Picture(64, 48, (x, y) => colours[i]));
+            var handler = MacFrames.Handler(out var session, "recorded-" + Guid.NewGuid().ToString("N"));
+            var recorder = (MacRecorder)session.Recorder;
+            var nextIndex = typeof(MacRecorder).GetField("currentIndex", BindingFlags.NonPublic | BindingFlags.Instance);
+            // Each picture is shown only once the recorder has taken the one before
+            session.PictureHandedIn = count => MacFrames.Until(() => (long)nextIndex.GetValue(recorder) == count - 1);
+            try
+            {
+                Assert.True(recorder.SetState(VideoRecordingState.GoingToRecord));
+                frames.ForEach(frame => handler.TryAddFrame(frame, out _));
+                MacFrames.Until(() => (long)nextIndex.GetValue(recorder) == 4);
+                Assert.True(recorder.SetState(VideoRecordingState.NotRecording));
+            }
+            finally
+            {
+                MacFrames.Stop(handler);
+            }
+
+            var decoder = new MacScreenDecoder();
+            var blocks = Blocks(File.ReadAllBytes(recorder.FinalDestinationFilePath));
+            Assert.Equal(3, blocks.Count);
+            for (int i = 0; i < 3; i++)
+            {
+                Assert.True(decoder.Decode(blocks[i].Frame, blocks[i].Frame.Length));
+                var colour = colours[i + 1];
+                MacFrames.AssertCaptureColours(decoder.DecodeNext(), (8, 8, colour[2], colour[1], colour[0]));
+            }
+            decoder.Dispose();
+            Directory.Delete(Path.GetDirectoryName(recorder.FinalDestinationFilePath), true);
+        }
+
+        [Fact]
         public void StopWithNoFrameAnswersFalse()
         {
             GlobalSettings.RecordingDirectory = MacFrames.RecordingDirectory;

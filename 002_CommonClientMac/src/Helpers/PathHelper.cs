@@ -10,7 +10,7 @@ namespace Common.Client.Mac.Helpers
 			if (!filepath.ToString().StartsWith("file://")) {
 				return filepath.ToString();
 			}
-			return filepath.ToString().Replace("file://", "");
+			return Uri.UnescapeDataString(filepath.ToString().Replace("file://", ""));
 		}
 	}
 }

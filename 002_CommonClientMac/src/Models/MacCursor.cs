@@ -38,7 +38,7 @@ namespace Common.Client.Mac.Models
 				var width = (nint)cursorImage.Size.Width;
 				var height = (nint)cursorImage.Size.Height;
 				var bitsPerComponent = cursorImage.CGImage.BitsPerComponent;
-				var bytesPerPixel = cursorImage.CGImage.BitsPerPixel / bitsPerComponent;
+				var bytesPerPixel = cursorImage.CGImage.BitsPerPixel / 8;
 				var bytesPerRow = width * bytesPerPixel;
 
 				var rect = new CGRect (new CGPoint (0, 0), new CGSize (cursorImage.Size.Width, cursorImage.Size.Height));
