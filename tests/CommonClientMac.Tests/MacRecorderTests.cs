@@ -60,6 +60,14 @@ namespace CommonClientMac.Tests
             return blocks;
         }
 
+        /// <summary>
+        /// The recording thread's next index, which moves once a picture is processed
+        /// </summary>
+        private static long NextIndex(MacRecorder recorder)
+        {
+            return (long)typeof(MacRecorder).GetField("currentIndex", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(recorder);
+        }
+
         [Fact]
         public void RecordsStartPauseResumeAndStopIntoAWebMFile()
         {
@@ -70,8 +78,6 @@ namespace CommonClientMac.Tests
             var id = "recorded-" + Guid.NewGuid().ToString("N");
             var handler = MacFrames.Handler(out var session, id);
             var recorder = (MacRecorder)session.Recorder;
-            // The recording thread's next index, which moves once a picture is processed
-            var nextIndex = typeof(MacRecorder).GetField("currentIndex", BindingFlags.NonPublic | BindingFlags.Instance);
             // Shows a frame and, if it goes to the recorder, waits until the recorder has processed it
             void Show(int index, int recordedSoFar = 0)
             {
@@ -79,7 +85,7 @@ namespace CommonClientMac.Tests
                 MacFrames.Until(() => handler.NbFrames == index + 1);
                 if (recordedSoFar > 0)
                 {
-                    MacFrames.Until(() => (long)nextIndex.GetValue(recorder) == recordedSoFar);
+                    MacFrames.Until(() => NextIndex(recorder) == recordedSoFar);
                 }
             }
             try
@@ -135,14 +141,13 @@ namespace CommonClientMac.Tests
             var frames = MacFrames.Frames(4, null, i => MacFrames.Picture(64, 48, (x, y) => colours[i]));
             var handler = MacFrames.Handler(out var session, "recorded-" + Guid.NewGuid().ToString("N"));
             var recorder = (MacRecorder)session.Recorder;
-            var nextIndex = typeof(MacRecorder).GetField("currentIndex", BindingFlags.NonPublic | BindingFlags.Instance);
             // Each picture is shown only once the recorder has taken the one before
-            session.PictureHandedIn = count => MacFrames.Until(() => (long)nextIndex.GetValue(recorder) == count - 1);
+            session.PictureHandedIn = count => MacFrames.Until(() => NextIndex(recorder) == count - 1);
             try
             {
                 Assert.True(recorder.SetState(VideoRecordingState.GoingToRecord));
                 frames.ForEach(frame => handler.TryAddFrame(frame, out _));
-                MacFrames.Until(() => (long)nextIndex.GetValue(recorder) == 4);
+                MacFrames.Until(() => NextIndex(recorder) == 4);
                 Assert.True(recorder.SetState(VideoRecordingState.NotRecording));
             }
             finally

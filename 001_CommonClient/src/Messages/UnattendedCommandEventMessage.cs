@@ -81,11 +81,12 @@ namespace Common.Client.Messages
 			int lengthClientId = message[9] * 256 + message[10];
 			string clientId = lengthClientId > 0 ? System.Text.Encoding.UTF8.GetString(message, 35, lengthClientId) : "";
 
+			int lengthWorkingDirectory = message[13] * 256 + message[14];
+
 			// The text fills what the client id and the working directory leave, as its two-byte length can't count past 65535
-			int lengthText = message.Length - 35 - lengthClientId - (message[13] * 256 + message[14]);
+			int lengthText = message.Length - 35 - lengthClientId - lengthWorkingDirectory;
 			string text = lengthText > 0 ? System.Text.Encoding.UTF8.GetString(message, 35 + lengthClientId, lengthText) : "";
 
-			int lengthWorkingDirectory = message[13] * 256 + message[14];
 			string workingDirectory = lengthWorkingDirectory > 0 ? System.Text.Encoding.UTF8.GetString(message, 35 + lengthClientId + lengthText, lengthWorkingDirectory) : "";
 
 			return new UnattendedCommandEventMessage(unattendedId.ToString(), clientId, textType, text, workingDirectory, outputId);
