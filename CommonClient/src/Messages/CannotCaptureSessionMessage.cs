@@ -15,7 +15,7 @@ namespace Common.Client.Messages
 
         public override byte[] GetRawMessage()
         {
-            int messageSize = 6;
+            int messageSize = CommonHeaderLength;
             byte[] message = new byte[messageSize];
             message[1] = (byte)MessageType.CannotCaptureSession;
             Buffer.BlockCopy(BitConverter.GetBytes(messageSize), 0, message, 2, 4);

@@ -8,7 +8,7 @@ namespace Common.Client.Messages
 
         public override byte[] GetRawMessage()
         {
-            int messageSize = 6;
+            int messageSize = CommonHeaderLength;
             byte[] message = new byte[messageSize];
             message[1] = (byte)MessageType.ChangeMonitor;
             System.Buffer.BlockCopy(System.BitConverter.GetBytes(messageSize), 0, message, 2, 4);

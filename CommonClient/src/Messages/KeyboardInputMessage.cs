@@ -86,7 +86,7 @@ namespace Common.Client.Messages
 
             var input = Encoding.UTF8.GetString(message, 16, length);
 
-            var result = new KeyboardInputMessage()
+            return new KeyboardInputMessage()
             {
                 Shift = (message[6] == 1),
                 Control = (message[7] == 1),
@@ -97,8 +97,6 @@ namespace Common.Client.Messages
                 OperatingSystem = (OperatingSystemName)(message[16 + length]),
                 Command = (message[16 + length + 1] == 1)
             };
-
-            return result;
         }
     }
 }

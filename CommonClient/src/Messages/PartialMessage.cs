@@ -9,7 +9,7 @@ namespace Common.Client.Messages
 	/// </summary>
 	internal class PartialMessage
 	{
-		private const int FragmentMessageDataLength = 1962;
+		private const int FragmentMessageDataLength = FragmentMessage.MaxDataLength;
 		private int Length;
 		private int CurrentSequenceRestoredNumber;
 		private int TotalSequenceNumber;

@@ -23,7 +23,7 @@ namespace Common.Client.Messages
 		{
 			const int messageSize = 23;
 			var bytes = new byte[messageSize];
-			bytes[1] = 29; // Message Type
+			bytes[1] = (byte)MessageType.PeerUpdateStatus;
 			Buffer.BlockCopy(BitConverter.GetBytes(messageSize), 0, bytes, 2, 4);
 
 			bytes[6] = IsConnected ? (byte)1 : (byte)0;

@@ -12,9 +12,9 @@ namespace Common.Client.Messages
 
 		public override byte[] GetRawMessage()
 		{
-			const int messageSize = 6;
+			const int messageSize = CommonHeaderLength;
 			var bytes = new byte[messageSize];
-			bytes[1] = 71; // Message Type
+			bytes[1] = (byte)MessageType.RelayIsUpdating;
 			Buffer.BlockCopy(BitConverter.GetBytes(messageSize), 0, bytes, 2, 4);
 
 			return bytes;

@@ -35,23 +35,23 @@ namespace Common.Client.Messages
 
 		public override byte[] GetRawMessage()
 		{
-			var adminUsername = Encoding.UTF8.GetBytes(AdminUsername);
-			var adminPassword = Encoding.UTF8.GetBytes(AdminPassword);
-			var messageSize = 12 + 16 + adminUsername.Length + adminPassword.Length;
+			var adminUsernameBytes = Encoding.UTF8.GetBytes(AdminUsername);
+			var adminPasswordBytes = Encoding.UTF8.GetBytes(AdminPassword);
+			var messageSize = 12 + 16 + adminUsernameBytes.Length + adminPasswordBytes.Length;
 			var bytes = new byte[messageSize];
-			bytes[1] = 27; // Message Type
+			bytes[1] = (byte)MessageType.RerunAsAdmin;
 			Buffer.BlockCopy(BitConverter.GetBytes(messageSize), 0, bytes, 2, 4);
 
 			bytes[6] = IsRequest ? (byte)1 : (byte)0;
 			bytes[7] = (byte)Status;
-			bytes[8] = (byte)(adminUsername.Length / 256);
-			bytes[9] = (byte)(adminUsername.Length % 256);
-			bytes[10] = (byte)(adminPassword.Length / 256);
-			bytes[11] = (byte)(adminPassword.Length % 256);
+			bytes[8] = (byte)(adminUsernameBytes.Length / 256);
+			bytes[9] = (byte)(adminUsernameBytes.Length % 256);
+			bytes[10] = (byte)(adminPasswordBytes.Length / 256);
+			bytes[11] = (byte)(adminPasswordBytes.Length % 256);
 
 			Buffer.BlockCopy(SenderId.ToByteArray(), 0, bytes, 12, 16);
-			Buffer.BlockCopy(adminUsername, 0, bytes, 12 + 16 , adminUsername.Length);
-			Buffer.BlockCopy(adminPassword, 0, bytes, 12 + 16 + adminUsername.Length, adminPassword.Length);
+			Buffer.BlockCopy(adminUsernameBytes, 0, bytes, 12 + 16 , adminUsernameBytes.Length);
+			Buffer.BlockCopy(adminPasswordBytes, 0, bytes, 12 + 16 + adminUsernameBytes.Length, adminPasswordBytes.Length);
 
 			return bytes;
 		}

@@ -36,7 +36,7 @@ namespace Common.Client.Messages
 
 			var messageSize = baseMessageSize + FrameLength;
 			var bytes = new byte[messageSize];
-			bytes[1] = 3; // Message Type
+			bytes[1] = (byte)MessageType.ScreenFrame;
 
 			Buffer.BlockCopy(BitConverter.GetBytes(messageSize), 0, bytes, 2, 4);
 			Buffer.BlockCopy(BitConverter.GetBytes(FrameId), 0, bytes, 6, 8);

@@ -36,7 +36,7 @@ namespace Common.Client.Messages
 			}
 
 			var bytes = new byte[length];
-			bytes[1] = 21; // Message Type
+			bytes[1] = (byte)MessageType.SendCommand;
 			Buffer.BlockCopy(BitConverter.GetBytes(length), 0, bytes, 2, 4);
 			bytes[6] = (byte)Command;
 

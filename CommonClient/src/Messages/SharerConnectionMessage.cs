@@ -27,7 +27,7 @@ namespace Common.Client.Messages
 			var roomBytes = System.Text.Encoding.UTF8.GetBytes(RoomId);
 			var messageLength = 12 + roomBytes.Length + usernameBytes.Length;
 			var bytes = new byte[messageLength];
-			bytes[1] = 1; // Message Type
+			bytes[1] = (byte)MessageType.SharerConnection;
 			Buffer.BlockCopy(BitConverter.GetBytes(messageLength), 0, bytes, 2, 4);
 
 			bytes[6] = 2; // Protocol Version 2

@@ -15,9 +15,9 @@ namespace Common.Client.Messages
 
 		public override byte[] GetRawMessage()
 		{
-			const int messageSize = 6;
+			const int messageSize = CommonHeaderLength;
 			var bytes = new byte[messageSize];
-			bytes[1] = 17; // Message Type
+			bytes[1] = (byte)MessageType.SharerHasLeft;
 			Buffer.BlockCopy(BitConverter.GetBytes(messageSize), 0, bytes, 2, 4);
 
 			return bytes;

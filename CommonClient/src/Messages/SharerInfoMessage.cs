@@ -29,21 +29,21 @@ namespace Common.Client.Messages
 
 		public override byte[] GetRawMessage()
 		{
-			var messageBytes = System.Text.Encoding.UTF8.GetBytes(SharerInfo);
-			var messageSize = 26 + messageBytes.Length + 1; // 1 for the OS
+			var sharerInfoBytes = System.Text.Encoding.UTF8.GetBytes(SharerInfo);
+			var messageSize = 26 + sharerInfoBytes.Length + 1; // 1 for the OS
 			var bytes = new byte[messageSize];
-			bytes[1] = 12; // Message Type
+			bytes[1] = (byte)MessageType.SharerInfo;
 			Buffer.BlockCopy(BitConverter.GetBytes(messageSize), 0, bytes, 2, 4);
 
-			bytes[6] = (byte)((Int16)SharerInfoMessageType);
+			bytes[6] = (byte)SharerInfoMessageType;
 			bytes[7] = IsSharerSystemUser ? (byte)1 : (byte)0;
-			bytes[8] = (byte)(messageBytes.Length / 256);
-			bytes[9] = (byte)(messageBytes.Length % 256);
+			bytes[8] = (byte)(sharerInfoBytes.Length / 256);
+			bytes[9] = (byte)(sharerInfoBytes.Length % 256);
 			Buffer.BlockCopy(ViewerClientId.ToByteArray(), 0, bytes, 10, 16);
 
-			Buffer.BlockCopy(messageBytes, 0, bytes, 26, messageBytes.Length);
+			Buffer.BlockCopy(sharerInfoBytes, 0, bytes, 26, sharerInfoBytes.Length);
 
-			bytes[26 + messageBytes.Length] = (byte)OperatingSystem; // New in Protocol 2
+			bytes[26 + sharerInfoBytes.Length] = (byte)OperatingSystem; // New in Protocol 2
 
 			return bytes;
 		}
@@ -54,9 +54,9 @@ namespace Common.Client.Messages
 			Buffer.BlockCopy(message, 10, bytes, 0, 16);
 			var viewerId = new Guid(bytes);
 			var isSharerAdAdmin = message[7] == 1;
-			var messageLength = message[8] * 256 + message[9];
-			var sharerInfo = System.Text.Encoding.UTF8.GetString(message, 26, messageLength);
-			var operatingSystem = (OperatingSystemName)message[26 + messageLength];
+			var sharerInfoLength = message[8] * 256 + message[9];
+			var sharerInfo = System.Text.Encoding.UTF8.GetString(message, 26, sharerInfoLength);
+			var operatingSystem = (OperatingSystemName)message[26 + sharerInfoLength];
 
 			return new SharerInfoMessage((SharerInfoMessageType)message[6], viewerId, sharerInfo, isSharerAdAdmin, operatingSystem);
 		}

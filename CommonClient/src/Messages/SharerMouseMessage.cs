@@ -23,14 +23,12 @@ namespace Common.Client.Messages
 		{
 			const int messageSize = 16;
 			var bytes = new byte[messageSize];
-			bytes[1] = 13; // Message Type
+			bytes[1] = (byte)MessageType.SharerMouse;
 			Buffer.BlockCopy(BitConverter.GetBytes(messageSize), 0, bytes, 2, 4);
 			bytes[6] = (byte)CursorType;
 
-			var pourcentageWidthBytes = BitConverter.GetBytes(PourcentageWidth);
-			var pourcentageHeightBytes = BitConverter.GetBytes(PourcentageHeight);
-			Buffer.BlockCopy(pourcentageWidthBytes, 0, bytes, 7, 4);
-			Buffer.BlockCopy(pourcentageHeightBytes, 0, bytes, 11, 4);
+			Buffer.BlockCopy(BitConverter.GetBytes(PourcentageWidth), 0, bytes, 7, 4);
+			Buffer.BlockCopy(BitConverter.GetBytes(PourcentageHeight), 0, bytes, 11, 4);
 
 			return bytes;
 		}

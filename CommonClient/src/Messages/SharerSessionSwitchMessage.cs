@@ -13,14 +13,14 @@ namespace Common.Client.Messages
 		/// <param name="reason">Reason for the session switch (i.e. logon/off, lock/unlock)</param>
 		public SharerSessionSwitchMessage(int reason)
 		{
-			Reason = (SessionSwitchReason)(byte)reason;
+			Reason = (SessionSwitchReason)reason;
 		}
 
 		public override byte[] GetRawMessage()
 		{
 			const int messageSize = 7;
 			var bytes = new byte[messageSize];
-			bytes[1] = 18; // Message Type
+			bytes[1] = (byte)MessageType.SharerSessionSwitch;
 			Buffer.BlockCopy(BitConverter.GetBytes(messageSize), 0, bytes, 2, 4);
 
 			bytes[6] = (byte)Reason;

@@ -19,7 +19,7 @@ namespace Common.Client.Messages
 		{
 			const int messageSize = 7;
 			var bytes = new byte[messageSize];
-			bytes[1] = 30; // Message Type
+			bytes[1] = (byte)MessageType.SwitchToDirectConnection;
 			Buffer.BlockCopy(BitConverter.GetBytes(messageSize), 0, bytes, 2, 4);
 
 			bytes[6] = DoSwitch ? (byte)1 : (byte)0;

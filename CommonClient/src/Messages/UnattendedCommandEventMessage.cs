@@ -43,7 +43,7 @@ namespace Common.Client.Messages
 			var workingDirectoryBytes = System.Text.Encoding.UTF8.GetBytes(WorkingDirectory);
 			var messageLength = 35 + clientIdBytes.Length + textBytes.Length + workingDirectoryBytes.Length;
 			var bytes = new byte[messageLength];
-			bytes[1] = 68; // Message Type
+			bytes[1] = (byte)MessageType.UnattendedCommandEvent;
 			Buffer.BlockCopy(BitConverter.GetBytes(messageLength), 0, bytes, 2, 4);
 
 			bytes[6] = 2; // Protocol Version 2

@@ -14,7 +14,7 @@ namespace Common.Client.Messages
 		{
 			var messageLength = 7;
 			var bytes = new byte[messageLength];
-			bytes[1] = 67; // Message Type
+			bytes[1] = (byte)MessageType.UnattendedIncomingSession;
 			Buffer.BlockCopy(BitConverter.GetBytes(messageLength), 0, bytes, 2, 4);
 
 			bytes[6] = 2; // Protocol Version 2

@@ -27,7 +27,7 @@ namespace Common.Client.Messages
 			var unattendedIdBytes = System.Text.Encoding.UTF8.GetBytes(UnattendedId);
 			var messageLength = 12 + computerNameBytes.Length + unattendedIdBytes.Length;
 			var bytes = new byte[messageLength];
-			bytes[1] = 65; // Message Type
+			bytes[1] = (byte)MessageType.UnattendedInitialization;
 			Buffer.BlockCopy(BitConverter.GetBytes(messageLength), 0, bytes, 2, 4);
 
 			bytes[6] = 2; // Protocol Version 2

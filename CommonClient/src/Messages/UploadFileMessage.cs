@@ -40,7 +40,7 @@ namespace Common.Client.Messages
 			var currentMessageSize = beforePayloadMessageSize + FilePartLength;
 			var bytes = new byte[currentMessageSize];
 
-			bytes[1] = 7; // Message Type
+			bytes[1] = (byte)MessageType.UploadFile;
 
 			Buffer.BlockCopy(BitConverter.GetBytes(currentMessageSize), 0, bytes, 2, 4);
 			Buffer.BlockCopy(BitConverter.GetBytes(UploadId), 0, bytes, 6, 4);
