@@ -175,7 +175,7 @@ namespace Common.Client
 
         public static async Task<ExceptionResponse> GetUserExistsResponseAsync(string username, string password)
         {
-            ExceptionResponse registerResponse = null;
+            ExceptionResponse userExistsResponse = null;
 
             try
             {
@@ -188,7 +188,7 @@ namespace Common.Client
                 var uri = $"{Api.BaseUrl}/userexists";
                 var response = await client.SendAsync(CreateSignedMessage(HttpMethod.Post, uri, JsonConvert.SerializeObject(request)));
                 string responseContent = await response.Content.ReadAsStringAsync();
-                registerResponse = JsonConvert.DeserializeObject<ExceptionResponse>(responseContent);
+                userExistsResponse = JsonConvert.DeserializeObject<ExceptionResponse>(responseContent);
                 response.EnsureSuccessStatusCode();
 
             }
@@ -197,7 +197,7 @@ namespace Common.Client
                 log.Error("An error occurred", ex);
             }
 
-            return registerResponse;
+            return userExistsResponse;
         }
 
         public static async Task<ExceptionResponse> RegisterAsync(string username, string password, string displayName, string subscriptionKey = null)
@@ -386,9 +386,7 @@ namespace Common.Client
 
                 var body = JsonConvert.SerializeObject(wolInfos);
                 var uri = $"{Api.BaseUrl}/computer/{GlobalSettings.MachineId}/wol-info";
-                var request = CreateSignedMessage(HttpMethod.Post, uri, body);
-
-                var response = await client.SendAsync(request);
+                var response = await client.SendAsync(CreateSignedMessage(HttpMethod.Post, uri, body));
                 response.EnsureSuccessStatusCode();
 
                 var responseContent = await response.Content.ReadAsStringAsync();
@@ -413,9 +411,7 @@ namespace Common.Client
 
                 var body = JsonConvert.SerializeObject(wolInfos);
                 var uri = $"{Api.BaseUrl}/computer/{GlobalSettings.MachineId}/wol-info";
-                var request = CreateSignedMessage(HttpMethod.Post, uri, body);
-
-                var response = await client.SendAsync(request);
+                var response = await client.SendAsync(CreateSignedMessage(HttpMethod.Post, uri, body));
                 response.EnsureSuccessStatusCode();
 
                 return true;
@@ -786,8 +782,7 @@ namespace Common.Client
             {
                 var uri = $"{Api.BaseUrl}/customization";
 
-                var request = CreateSignedMessage(HttpMethod.Post, uri, JsonConvert.SerializeObject(createCustomizationRequest));
-                var response = await client.SendAsync(request);
+                var response = await client.SendAsync(CreateSignedMessage(HttpMethod.Post, uri, JsonConvert.SerializeObject(createCustomizationRequest)));
                 response.EnsureSuccessStatusCode();
 
                 var responseContent = await response.Content.ReadAsStringAsync();

@@ -67,9 +67,9 @@ namespace Common.Client.Models
                         continue;
 
                     case "/unattended-password":
-                        if (args.Length > i + 1 && args[i + 1] is string nextArgument1 && !string.IsNullOrEmpty(nextArgument1))
+                        if (args.Length > i + 1 && args[i + 1] is string unattendedPasswordValue && !string.IsNullOrEmpty(unattendedPasswordValue))
                         {
-                            UnattendedPassword = nextArgument1;
+                            UnattendedPassword = unattendedPasswordValue;
                             ++i;
 
                             IsClientConfiguration = true;
@@ -78,9 +78,9 @@ namespace Common.Client.Models
                         continue;
 
                     case "/computer-name":
-                        if (args.Length > i + 1 && args[i + 1] is string nextArgument2 && !string.IsNullOrEmpty(nextArgument2))
+                        if (args.Length > i + 1 && args[i + 1] is string computerNameValue && !string.IsNullOrEmpty(computerNameValue))
                         {
-                            ComputerName = nextArgument2;
+                            ComputerName = computerNameValue;
                             ++i;
 
                             IsClientConfiguration = true;
@@ -89,9 +89,9 @@ namespace Common.Client.Models
                         continue;
 
                     case "/owner-email":
-                        if (args.Length > i + 1 && args[i + 1] is string nextArgument3 && !string.IsNullOrEmpty(nextArgument3))
+                        if (args.Length > i + 1 && args[i + 1] is string ownerEmailValue && !string.IsNullOrEmpty(ownerEmailValue))
                         {
-                            OwnerEmail = nextArgument3;
+                            OwnerEmail = ownerEmailValue;
                             ++i;
 
                             IsClientConfiguration = true;
@@ -100,9 +100,9 @@ namespace Common.Client.Models
                         continue;
 
                     case "/folder-name":
-                        if (args.Length > i + 1 && args[i + 1] is string nextArgument4 && !string.IsNullOrEmpty(nextArgument4))
+                        if (args.Length > i + 1 && args[i + 1] is string folderNameValue && !string.IsNullOrEmpty(folderNameValue))
                         {
-                            FolderName = nextArgument4;
+                            FolderName = folderNameValue;
                             ++i;
 
                             IsClientConfiguration = true;

@@ -213,7 +213,7 @@ namespace Common.Client.Models
 
                 if (args.Length > 1)
                 {
-                    info.Username = args[1].ToString();
+                    info.Username = args[1];
                 }
 
                 log.Debug("Received parameters: " + args[0]);

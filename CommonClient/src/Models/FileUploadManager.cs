@@ -121,7 +121,7 @@ namespace Common.Client.Models
 
                 Interlocked.Add(ref this.totalBytesToSend, fileStream.Length);
 
-                const int maxPacketLength = 65518;
+                const int maxPacketLength = UploadFileMessage.MaxFilePartLength;
                 int uploadId;
                 lock (uploadIdGenerator)
                 {

@@ -73,8 +73,7 @@ namespace Common.Client.Models
 
             if (latencyValuesQueue.Count >= MaxLatencyValueSaved)
             {
-                double dummy;
-                latencyValuesQueue.TryDequeue(out dummy); // discard oldest value
+                latencyValuesQueue.TryDequeue(out _); // discard oldest value
             }
 
             latencyValuesQueue.Enqueue(latency);

@@ -60,7 +60,7 @@ namespace Common.Client.Models
 
             char[] characters = value.ToCharArray();
             Stack<int> openBracketsIndices = new Stack<int>();
-            int closeBracketIndex, charNestingIndex = 0;
+            int openBracketIndex, charNestingIndex = 0;
             var biggestNestingSpecialParam = new KeyValuePair<int, string>(charNestingIndex, "");
 
             for (int charIndex = 0; charIndex < characters.Length; charIndex++)
@@ -72,11 +72,11 @@ namespace Common.Client.Models
 
                 if (characters[charIndex] == '}' && openBracketsIndices.Count > 0)
                 {
-                    closeBracketIndex = openBracketsIndices.Pop();
+                    openBracketIndex = openBracketsIndices.Pop();
 
                     if (charNestingIndex > biggestNestingSpecialParam.Key)
                     {
-                        biggestNestingSpecialParam = new KeyValuePair<int, string>(charNestingIndex, value.Substring(closeBracketIndex, charIndex - closeBracketIndex + 1));
+                        biggestNestingSpecialParam = new KeyValuePair<int, string>(charNestingIndex, value.Substring(openBracketIndex, charIndex - openBracketIndex + 1));
                     }
                 }
 

@@ -60,7 +60,7 @@ namespace Common.Client.Models
 
             currentLength = 0;
 
-            const int maxPacketLength = 65518;
+            const int maxPacketLength = UploadFileMessage.MaxFilePartLength;
             expectedSequences = Convert.ToInt32(Math.Ceiling(length / (double) maxPacketLength));
             receivedSequences = Enumerable.Repeat(false, expectedSequences).ToArray();
 
@@ -82,7 +82,7 @@ namespace Common.Client.Models
         {
             if (!message.UploadId.Equals(UploadId)) return false;
 
-            const long maxPacketLength = 65518;
+            const long maxPacketLength = UploadFileMessage.MaxFilePartLength;
             if (message.SequenceNumber < 1 || message.SequenceNumber > expectedSequences) return false;
 
             long offset = (message.SequenceNumber - 1) * maxPacketLength;
