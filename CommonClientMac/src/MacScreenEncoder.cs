@@ -61,16 +61,16 @@ namespace Common.Client.Mac
         {
             try
             {
-                fixed (byte* pANRGBD_ptr = unorderedRGBData)
+                fixed (byte* pRgbData = unorderedRGBData)
                 {
                     for (int c = 0; c < height * width * 4; c += 4)
                     {
-                        byte temp = pANRGBD_ptr[c + 2];
-                        byte tempG = pANRGBD_ptr[c + 1];
-                        byte tempR = pANRGBD_ptr[c];
-                        pANRGBD_ptr[c] = temp;
-                        pANRGBD_ptr[c + 1] = tempG;
-                        pANRGBD_ptr[c + 2] = tempR;
+                        byte tempB = pRgbData[c + 2];
+                        byte tempG = pRgbData[c + 1];
+                        byte tempR = pRgbData[c];
+                        pRgbData[c] = tempB;
+                        pRgbData[c + 1] = tempG;
+                        pRgbData[c + 2] = tempR;
                     }
                 }
             }

@@ -7,9 +7,7 @@ namespace Common.Client.Mac.Extensions
     {
         public static CIImage ToCIImage(this NSColor color)
         {
-            var coreColor = new CIColor(color.RedComponent, color.GreenComponent, color.BlueComponent, 1);
-
-            return new CIImage(coreColor);
+            return new CIImage(new CIColor(color.RedComponent, color.GreenComponent, color.BlueComponent, 1));
         }
     }
 }

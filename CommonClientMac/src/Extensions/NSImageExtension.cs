@@ -29,7 +29,7 @@ namespace Common.Client.Mac.Extensions
             {
                 using (var inputImage = color.ToCIImage())
                 {
-                    var sizeInputImage = image.Size;
+                    var imageSize = image.Size;
 
                     var maskImage = new CIImage(image.AsTiff());
                     var blendWithAlphaMaskFilter = new CIBlendWithAlphaMask
@@ -40,7 +40,7 @@ namespace Common.Client.Mac.Extensions
                     };
 
                     var outputImage = blendWithAlphaMaskFilter.OutputImage;
-                    img = new NSImage(new CIContext(new CIContextOptions()).CreateCGImage(outputImage, image.AlignmentRect), sizeInputImage);
+                    img = new NSImage(new CIContext(new CIContextOptions()).CreateCGImage(outputImage, image.AlignmentRect), imageSize);
                 }
             }
 

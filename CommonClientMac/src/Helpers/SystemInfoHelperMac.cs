@@ -41,7 +41,7 @@ namespace Common.Client.Mac.Helpers
 		}
 
 		public int GetNumberOfMonitors () {
-			return (int)NSScreen.Screens.Length;
+			return NSScreen.Screens.Length;
 		}
 
 		public string GetMachineName()
