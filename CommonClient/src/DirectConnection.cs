@@ -516,18 +516,17 @@ namespace Common.Client
                 {
                     await Task.Delay(TimeSpan.FromSeconds(1), ListenerCancellationTokenSource.Token);
 
-                    var tbr = new List<string>();
+                    var keysToBeRemoved = new List<string>();
                     var now = DateTime.UtcNow;
                     foreach (var kvp in MessagesSha256ToBeAcknowledgedCache)
                     {
-                        var value = kvp.Value;
-                        if (value.Value.Add(MaxTimeWaitingForAck) < now)
+                        if (kvp.Value.Value.Add(MaxTimeWaitingForAck) < now)
                         {
-                            tbr.Add(kvp.Key);
+                            keysToBeRemoved.Add(kvp.Key);
                         }
                     }
 
-                    foreach (var key in tbr)
+                    foreach (var key in keysToBeRemoved)
                     {
                         MessagesSha256ToBeAcknowledgedCache.TryRemove(key, out _);
                     }
@@ -555,7 +554,7 @@ namespace Common.Client
 
             List<GenericMessage> messagesToSend;
 
-            if (message is ScreenFrameMessage screenFrameMessage && screenFrameMessage.FrameLength > 1962)
+            if (message is ScreenFrameMessage screenFrameMessage && screenFrameMessage.FrameLength > FragmentMessage.MaxDataLength)
             {
                 messagesToSend = message.SplitMessage();
             }
@@ -623,13 +622,13 @@ namespace Common.Client
                             return;
                         }
 
-                        if (!GenericMessage.TryParseDirectMessage(buffer, out var mess))
+                        if (!GenericMessage.TryParseDirectMessage(buffer, out var message))
                         {
                             log(string.Format("Failed to parse message."));
                             return;
                         }
 
-                        if (!MessageType.Encrypted.Equals(mess.Type) || !(mess is EncryptedMessage encryptedMessage))
+                        if (!MessageType.Encrypted.Equals(message.Type) || !(message is EncryptedMessage encryptedMessage))
                         {
                             log(string.Format("Unencrypted message received from {0}", senderIpEndpoint.Address));
                             return;
@@ -643,9 +642,9 @@ namespace Common.Client
                             return;
                         }
 
-                        mess = decryptedMessage;
+                        message = decryptedMessage;
 
-                        switch (mess)
+                        switch (message)
                         {
                             case FragmentMessage m:
                             {
@@ -655,13 +654,13 @@ namespace Common.Client
                             case AckMessage ackMessage:
                             {
                                 if (!MessagesSha256ToBeAcknowledgedCache.TryGetValue(ackMessage.Sha256,
-                                    out var pairSha256AndPeerId))
+                                    out var peerIdAndSentTime))
                                 {
                                     log(string.Format("Unknown ack message received"));
                                     return;
                                 }
 
-                                var peerId = pairSha256AndPeerId.Key;
+                                var peerId = peerIdAndSentTime.Key;
 
                                 if (!Peers.ContainsKey(peerId))
                                 {
@@ -696,7 +695,7 @@ namespace Common.Client
                                 if (!Guid.Empty.Equals(peerPair.Key))
                                 {
                                     // Answer with an acknowledge
-                                    var packetSha256 = SecretHelper.ComputeSha256Hash(mess.GetRawMessage());
+                                    var packetSha256 = SecretHelper.ComputeSha256Hash(message.GetRawMessage());
                                     var ack = new AckMessage(packetSha256);
                                     var encryptedAck = new EncryptedMessage(ack);
 
@@ -708,7 +707,7 @@ namespace Common.Client
                             }
                             default:
                             {
-                                ProcessDirectMessage?.Invoke(mess);
+                                ProcessDirectMessage?.Invoke(message);
                                 break;
                             }
                         }

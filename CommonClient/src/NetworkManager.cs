@@ -118,8 +118,7 @@ namespace Common.Client
             if (ConnectionInfo.ConnectionRole.Viewer.Equals(info.Role) && (!isWakingOnLan | isWolFirstAttempt))
             {
                 statusMessageDisplayer.DisplayStatusMessage(Lang.Translate("V1", "PleaseWaitUntilAScreenIsShared"), null);
-                GetRoomUsernamesMessage message = new GetRoomUsernamesMessage(GetRoomUsernamesReason.UpdateRoomUserList, null);
-                SendMessage(message);
+                SendMessage(new GetRoomUsernamesMessage(GetRoomUsernamesReason.UpdateRoomUserList, null));
             }
             relayListener = new Thread(() => Listen())
             {
