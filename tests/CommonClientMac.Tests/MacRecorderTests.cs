@@ -136,6 +136,7 @@ namespace CommonClientMac.Tests
         [Fact]
         public void RecordsEachDecodedPictureThoughTheNextIsAlreadyShown()
         {
+            CursorHelper.Load();
             // Red, green, blue then red again (BGRA); the first picture only opens the file
             var colours = new[] { new byte[] { 0, 0, 255, 255 }, new byte[] { 0, 255, 0, 255 }, new byte[] { 255, 0, 0, 255 }, new byte[] { 0, 0, 255, 255 } };
             var frames = MacFrames.Frames(4, null, i => MacFrames.Picture(64, 48, (x, y) => colours[i]));
