@@ -9,6 +9,7 @@ using System.Threading;
 using AppKit;
 using Common.Client.Interfaces;
 using Common.Client.Mac;
+using Common.Client.Mac.Helpers;
 using Common.Client.Mac.Models;
 using Common.Client.Messages;
 using Common.Client.Settings;
@@ -95,6 +96,8 @@ namespace CommonClientMac.Tests
         public static MacFrameHandler Handler(out ViewerSession session, string id = "viewer")
         {
             GlobalSettings.RecordingDirectory = RecordingDirectory;
+            // The app loads the cursors before a session; a recording draws the pointer with them
+            CursorHelper.Load();
             session = new ViewerSession(new MacRecorder(id));
             return new MacFrameHandler(new MacScreenDecoder(), session);
         }

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using Common.Client;
 using Common.Client.Mac;
-using Common.Client.Mac.Helpers;
 using Common.Client.Settings;
 using Xunit;
 
@@ -71,7 +70,6 @@ namespace CommonClientMac.Tests
         [Fact]
         public void RecordsStartPauseResumeAndStopIntoAWebMFile()
         {
-            CursorHelper.Load();
             // 40 ms apart; the frames after the pause are sent 10 s later
             var start = DateTime.UtcNow;
             var frames = MacFrames.Frames(9, i => start.AddMilliseconds(40 * i + (i >= 6 ? 10000 : 0)));
@@ -136,7 +134,6 @@ namespace CommonClientMac.Tests
         [Fact]
         public void RecordsEachDecodedPictureThoughTheNextIsAlreadyShown()
         {
-            CursorHelper.Load();
             // Red, green, blue then red again (BGRA); the first picture only opens the file
             var colours = new[] { new byte[] { 0, 0, 255, 255 }, new byte[] { 0, 255, 0, 255 }, new byte[] { 255, 0, 0, 255 }, new byte[] { 0, 0, 255, 255 } };
             var frames = MacFrames.Frames(4, null, i => MacFrames.Picture(64, 48, (x, y) => colours[i]));
